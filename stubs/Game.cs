@@ -63,8 +63,7 @@ public class MessageHud : MonoBehaviour
 
     public enum MessageType
     {
-        TopLeft,
-        Center
+        TopLeft
     }
 
     public void ShowMessage(MessageType type, string text, int amount, Sprite icon, bool option1, bool option2)
